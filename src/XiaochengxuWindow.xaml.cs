@@ -1,0 +1,9 @@
+namespace TeltaVel.Windows;
+
+public enum UpdateChoice
+{
+    None,
+    Direct,
+    Browser,
+    Store,
+}
