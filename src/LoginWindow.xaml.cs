@@ -166,8 +166,7 @@ namespace TeltaVel.Windows
             ProgressBar.Visibility = Visibility.Visible;
             var resp = await ApiClient.PostAsync("/send-email-code", JsonSerializer.Serialize(new { email }));
             ProgressBar.Visibility = Visibility.Collapsed;
-            // The success message is passed in but HandleCodeResponse only starts the countdown on
-            // success.
+            // The success message is passed in and shown by HandleCodeResponse on success.
             HandleCodeResponse(resp, "验证码已发送到邮箱");
         }
 
@@ -185,6 +184,7 @@ namespace TeltaVel.Windows
                     if (root.TryGetProperty("code", out var codeEl) && codeEl.GetInt32() == 200)
                     {
                         StartCodeCountdown();
+                        MessageBox.Show(successMsg, "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                     else
                     {

@@ -21,6 +21,7 @@ namespace TeltaVel.Windows
             Title = asmName.Contains("PC版") ? "乐享工具箱 PC版" : "乐享工具箱";
             // The custom title bar does not show Title, so the text is copied into it.
             TxtTitle.Text = Title;
+            MainFrame.Navigate(new Pages.HomePage());
         }
 
         /// <summary>

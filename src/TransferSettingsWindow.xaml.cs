@@ -149,6 +149,11 @@ namespace TeltaVel.Windows
         }
 
         // ---------------- 文件互传 ----------------
+        private void TxtDeviceName_LostFocus(object sender, RoutedEventArgs e)
+        {
+            SettingsHelper.SetDeviceName(TxtDeviceName.Text);
+        }
+
         private void BtnBrowsePath_Click(object sender, RoutedEventArgs e)
         {
             var dialog = new OpenFolderDialog
@@ -653,6 +658,8 @@ namespace TeltaVel.Windows
                 // 插件信息读取失败时只显示本体
             }
 
+            // 外部软件：Alt+空格 录制的作用域快捷键
+            groups.AddRange(ScopedHotkeyService.Instance.GetGroupsForSettings());
             return groups;
         }
 

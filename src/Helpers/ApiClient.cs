@@ -9,7 +9,7 @@ namespace TeltaVel.Windows.Helpers
 {
     public static class ApiClient
     {
-        private const string BaseUrl = "http://203.0.113.10/api";
+        private static string BaseUrl => SettingsHelper.GetApiBaseUrl();
 
         private static readonly HttpClient _client;
 

@@ -18,6 +18,8 @@ namespace TeltaVel.Windows.Helpers
         private const string KeyAgreementsAccepted = "agreements_accepted";
         private const string KeyUserToken = "user_token";
         private const string KeyUserPhone = "user_phone";
+        private const string KeyApiBaseUrl = "api_base_url";
+        private const string DefaultApiBaseUrl = "http://203.0.113.10/api";
 
         private static readonly string _settingsDir;
         private static readonly string _settingsFile;
@@ -142,6 +144,10 @@ namespace TeltaVel.Windows.Helpers
 
         public static string GetUserPhone() => Get(KeyUserPhone);
         public static void SetUserPhone(string phone) => Set(KeyUserPhone, phone);
+
+        // ── 服务器地址（ApiClient、插件市场、网络分享共用） ──────────
+
+        public static string GetApiBaseUrl() => Get(KeyApiBaseUrl, DefaultApiBaseUrl);
 
         // ── 通用插件配置 ────────────────────────────────────────
 

@@ -14,6 +14,23 @@ namespace TeltaVel.Windows.Models
         public override string ToString() => DisplayText;
     }
 
+    /// <summary>
+    /// 一条快捷键绑定。Modifiers 与 RegisterHotKey 一致：1 Alt、2 Ctrl、4 Shift；
+    /// PluginId 为空表示工具箱本体的功能。
+    /// </summary>
+    public class HotkeyItem
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Display { get; set; } = "";
+        public string Scope { get; set; } = "";
+        public string Level { get; set; } = "";
+        public string PluginId { get; set; } = "";
+        public int Modifiers { get; set; }
+        public int VirtualKey { get; set; }
+        public bool Enabled { get; set; }
+    }
+
     public class SoftwareHotkeyGroup
     {
         public string PluginId { get; set; } = "";

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using TeltaVel.Windows.Services;
@@ -20,6 +21,7 @@ namespace TeltaVel.Windows.Models
         public bool Enabled { get; set; } = true;
 
         /// <summary>插件类型：config / native / apk / voice / lua / javascript / hybrid</summary>
+        [JsonPropertyName("type")]
         public string PluginType { get; set; } = "config";
 
         public PluginEntryPoint? EntryPoint { get; set; }
@@ -56,6 +58,41 @@ namespace TeltaVel.Windows.Models
             "apk" => "APK 插件（仅安卓）",
             _ => PluginType
         };
+    }
+
+    // ---- 动作、设置、首页入口、脚本 ----
+
+    public class PluginAction
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Description { get; set; } = "";
+        /// <summary>动作脚本文件，相对插件目录</summary>
+        public string Script { get; set; } = "";
+    }
+
+    public class PluginSetting
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Description { get; set; } = "";
+        /// <summary>boolean / select / activity / string / number / hidden</summary>
+        public string Type { get; set; } = "";
+        public string DefaultValue { get; set; } = "";
+        public string[] Options { get; set; } = Array.Empty<string>();
+    }
+
+    public class PluginHomeEntry
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Icon { get; set; } = "";
+        /// <summary>点击时执行的动作；为空时执行第一个动作</summary>
+        public string ActionId { get; set; } = "";
+    }
+
+    public class PluginScript
+    {
     }
 
     // ---- 权限 ----

@@ -2,6 +2,14 @@ using System.Collections.Generic;
 
 namespace TeltaVel.Windows.Models
 {
+    /// <summary>分享中的一个文件；Url 为下载地址（相对服务器的路径或完整地址）。</summary>
+    public class WebFile
+    {
+        public string Name { get; set; } = "";
+        public long Size { get; set; }
+        public string Url { get; set; } = "";
+    }
+
     /// <summary>发起分享返回结果。</summary>
     public class SendResult
     {
@@ -29,5 +37,17 @@ namespace TeltaVel.Windows.Models
         public string ShareToken { get; set; } = "";
         public string Title { get; set; } = "";
         public List<WebFile> Files { get; set; } = new List<WebFile>();
+    }
+
+    /// <summary>直链探测结果：分享状态及领取前需要验证的项目。</summary>
+    public class DirectProbe
+    {
+        /// <summary>active / missing / expired / cancelled / queued</summary>
+        public string State { get; set; } = "";
+        public bool NeedPhone { get; set; }
+        public bool NeedEmail { get; set; }
+        public bool NeedCode { get; set; }
+        /// <summary>需要验证的项目数，任填一项正确即可</summary>
+        public int NeedCount { get; set; }
     }
 }

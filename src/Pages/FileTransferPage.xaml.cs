@@ -306,9 +306,10 @@ namespace TeltaVel.Windows.Pages
                         break;
                     case FileTransferService.TransferState.Success:
                         SetStatus("传输完成！");
-                        // History uses the selected send file, so this Success entry is recorded
-                        // as a sent file (false). Null name or path fall back to placeholders.
-                        LocalTransferHistory.Add(_selectedFileName ?? "未知文件", _selectedFilePath ?? "", _selectedFileSize, false);
+                        // Only a send has a selected file; a receive is recorded when FILE_SAVED
+                        // arrives, so nothing is added for it here.
+                        if (_selectedFilePath != null)
+                            LocalTransferHistory.Add(_selectedFileName ?? "未知文件", _selectedFilePath, _selectedFileSize, false);
                         MessageBox.Show("文件传输成功！", "完成", MessageBoxButton.OK, MessageBoxImage.Information);
                         ResetUI();
                         break;

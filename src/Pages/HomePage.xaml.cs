@@ -31,6 +31,11 @@ namespace TeltaVel.Windows.Pages
             NavigationService?.Navigate(new PluginMarketPage());
         }
 
+        private void BtnAbout_Click(object sender, RoutedEventArgs e)
+        {
+            NavigationService?.Navigate(new AboutPage());
+        }
+
         private void BtnRemoteControl_Click(object sender, RoutedEventArgs e)
         {
             MessageBox.Show("实验室功能开发中，敬请期待...", "实验室", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -210,10 +210,6 @@ public class FileTransferService
             var fileSizeBytes = ReadFully(stream, 8);
             var fileSize = BytesToLong(fileSizeBytes);
 
-            // The event is raised before the pending fields are set, so AcceptFileAsync called
-            // synchronously from a handler sees the earlier connection.
-            ReceiveRequest?.Invoke(senderName, fileName, fileSize);
-
             // There is only one pending slot; a new request replaces the one before it without
             // closing that client.
             _pendingClient = client;
@@ -221,6 +217,10 @@ public class FileTransferService
             _pendingFileName = fileName;
             _pendingFileSize = fileSize;
             _pendingSaveDir = saveDir;
+
+            // The pending fields are set before the event is raised, so AcceptFileAsync or
+            // RejectFile called synchronously from a handler acts on this connection.
+            ReceiveRequest?.Invoke(senderName, fileName, fileSize);
         }
         catch (Exception ex)
         {
@@ -365,7 +365,7 @@ public class FileTransferService
         return string.IsNullOrEmpty(name) ? "file" : name;
     }
 
-    private static string GetUniqueFilePath(string dir, string fileName)
+    internal static string GetUniqueFilePath(string dir, string fileName)
     {
         var path = Path.Combine(dir, fileName);
         if (!File.Exists(path)) return path;

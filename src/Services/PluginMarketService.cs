@@ -1,13 +1,14 @@
 using System.IO;
 using System.Net.Http.Json;
 using System.Text.Json;
+using TeltaVel.Windows.Helpers;
 
 namespace TeltaVel.Windows.Services;
 
 /// <summary>市场 REST 客户端（/api 前缀）。</summary>
 public static class PluginMarketService
 {
-    public const string ApiBase = "http://203.0.113.10/api";
+    public static string ApiBase => SettingsHelper.GetApiBaseUrl();
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
 
     public class MarketPlugin

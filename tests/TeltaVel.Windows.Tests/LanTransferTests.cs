@@ -1,0 +1,168 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using TeltaVel.Windows.Helpers;
+using TeltaVel.Windows.Services;
+using Xunit;
+
+namespace TeltaVel.Windows.Tests;
+
+/// <summary>局域网互传（只在 127.0.0.1 上）：发送、接收时确认或拒绝、发现应答，以及本地传输记录。</summary>
+public class LanTransferTests
+{
+    /// <summary>像互传页面那样：在 ReceiveRequest 事件里直接接受或拒绝。</summary>
+    private sealed class Receiver : IAsyncDisposable
+    {
+        public readonly FileTransferService Service = new();
+        public readonly string Dir = TestEnvironment.NewDir("recv");
+        public readonly List<(string Sender, string File, long Size)> Requests = new();
+        private readonly CancellationTokenSource _cts = new();
+        private readonly Task _loop;
+        private TaskCompletionSource<string> _saved = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public Receiver(bool accept)
+        {
+            Service.ReceiveRequest += (sender, file, size) =>
+            {
+                Requests.Add((sender, file, size));
+                if (accept) _ = Service.AcceptFileAsync();
+                else Service.RejectFile();
+            };
+            Service.ErrorOccurred += msg =>
+            {
+                if (msg.StartsWith("FILE_SAVED|")) _saved.TrySetResult(msg.Substring(11));
+            };
+            _loop = Service.StartReceiveAsync(Dir, "接收方", _cts.Token);
+        }
+
+        public async Task<string> NextSavedAsync()
+        {
+            var path = await _saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            _saved = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            return path;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            _cts.Cancel();
+            Service.Stop();
+            await _loop;
+        }
+    }
+
+    private static async Task<FileTransferService> SendAsync(string name, byte[] data, List<int>? progress = null)
+    {
+        var sender = new FileTransferService();
+        if (progress != null) sender.ProgressChanged += progress.Add;
+        await Task.Run(() => sender.SendFileAsync("127.0.0.1", "发送方", new MemoryStream(data), name, data.Length))
+            .WaitAsync(TimeSpan.FromSeconds(10));
+        return sender;
+    }
+
+    [Fact]
+    public async Task AcceptedFileArrivesWholeAndASecondCopyGetsANewName()
+    {
+        await using var receiver = new Receiver(accept: true);
+        var data = new byte[300_000];
+        new Random(1).NextBytes(data);
+        var progress = new List<int>();
+
+        var sender = await SendAsync("报告.bin", data, progress);
+        var first = await receiver.NextSavedAsync();
+        await SendAsync("报告.bin", data);
+        var second = await receiver.NextSavedAsync();
+
+        Assert.Equal(FileTransferService.TransferState.Success, sender.State);
+        Assert.Equal(("发送方", "报告.bin", 300_000L), receiver.Requests[0]);
+        Assert.Equal(Path.Combine(receiver.Dir, "报告.bin"), first);
+        Assert.Equal(data, File.ReadAllBytes(first));
+        Assert.Equal(Path.Combine(receiver.Dir, "报告_1.bin"), second);
+        Assert.True(progress.Count > 1);
+        Assert.Equal(100, progress[^1]);
+    }
+
+    [Fact]
+    public async Task RejectedSenderIsToldAndNothingIsWritten()
+    {
+        await using var receiver = new Receiver(accept: false);
+
+        var sender = await SendAsync("a.txt", Encoding.UTF8.GetBytes("不要"));
+
+        Assert.Equal(FileTransferService.TransferState.Rejected, sender.State);
+        Assert.Single(receiver.Requests);
+        Assert.Empty(Directory.GetFiles(receiver.Dir));
+    }
+
+    [Fact]
+    public async Task FileNameWithPathPartsIsSavedInsideTheSaveFolder()
+    {
+        await using var receiver = new Receiver(accept: true);
+
+        await SendAsync("../x.txt", Encoding.UTF8.GetBytes("x"));
+        var first = await receiver.NextSavedAsync();
+        await SendAsync("..%2Fy.txt", Encoding.UTF8.GetBytes("y"));
+        var second = await receiver.NextSavedAsync();
+
+        Assert.Equal(Path.Combine(receiver.Dir, "x.txt"), first);
+        Assert.Equal(Path.Combine(receiver.Dir, "y.txt"), second);
+    }
+
+    [Fact]
+    public async Task DiscoveryResponderAnswersOnlyTheDiscoverMessage()
+    {
+        var discovery = new DeviceDiscovery();
+        using var cts = new CancellationTokenSource();
+        var responder = discovery.StartRespondAsync("我的电脑", cts.Token);
+        using var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var target = new IPEndPoint(IPAddress.Loopback, 19876);
+
+        await client.SendAsync(Encoding.UTF8.GetBytes("HELLO"), target);
+        await Task.Delay(300);
+        Assert.Equal(0, client.Available);
+
+        await client.SendAsync(Encoding.UTF8.GetBytes("RETROBOX_DISCOVER"), target);
+        var reply = await client.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal("RETROBOX_RESPONSE 我的电脑", Encoding.UTF8.GetString(reply.Buffer));
+
+        cts.Cancel();
+        await responder;
+    }
+
+    [Fact]
+    public void HistoryKeepsTheNewestHundredFirstAndClears()
+    {
+        LocalTransferHistory.Clear();
+        for (int i = 0; i < 105; i++)
+            LocalTransferHistory.Add($"f{i}.txt", $"/tmp/f{i}.txt", i, i % 2 == 0);
+
+        var all = LocalTransferHistory.GetAll();
+        Assert.Equal(100, all.Count);
+        Assert.Equal(("f104.txt", true), (all[0].FileName, all[0].IsReceive));
+        Assert.Equal("f5.txt", all[^1].FileName);
+
+        LocalTransferHistory.Clear();
+        Assert.Empty(LocalTransferHistory.GetAll());
+    }
+
+    [Fact]
+    public void NothingIsKeptWhileSavingHistoryIsOff()
+    {
+        LocalTransferHistory.Clear();
+        SettingsHelper.SetSaveHistory(false);
+        try
+        {
+            LocalTransferHistory.Add("a.txt", "/tmp/a.txt", 1, true);
+            Assert.Empty(LocalTransferHistory.GetAll());
+        }
+        finally { SettingsHelper.SetSaveHistory(true); }
+    }
+
+    [Fact]
+    public void SizesAreShownInBinaryUnits()
+    {
+        Assert.Equal("1023 B", LocalTransferHistory.FormatSize(1023));
+        Assert.Equal("1.5 KB", LocalTransferHistory.FormatSize(1536));
+        Assert.Equal("2.0 MB", LocalTransferHistory.FormatSize(2 * 1048576L));
+        Assert.Equal("1.50 GB", LocalTransferHistory.FormatSize(1610612736L));
+    }
+}
