@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace TeltaVel.Windows.Models
 {
-    /// <summary>分享中的一个文件；Url 为下载地址（相对服务器的路径或完整地址）。</summary>
+    /// <summary>分享中的一个文件；Url 为其下载地址。</summary>
     public class WebFile
     {
         public string Name { get; set; } = "";

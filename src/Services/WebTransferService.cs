@@ -18,7 +18,7 @@ namespace TeltaVel.Windows.Services;
 public static class WebTransferService
 {
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
-    private static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
     /// <summary>直链：任意主机后接 SendResult.DirectUrl（/s/&lt;token&gt;）</summary>
     private static readonly Regex DirectLinkRe = new(@"^https?://[^/\s]+/s/", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex TokenRe = new(@"/s/([A-Za-z0-9]+)/?$", RegexOptions.Compiled);
@@ -136,7 +136,7 @@ public static class WebTransferService
         if (!string.IsNullOrEmpty(token))
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         req.Content = body as HttpContent
-                      ?? (body == null ? null : new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json"));
+                      ?? (body == null ? null : new StringContent(JsonSerializer.Serialize(body, JsonOptions), Encoding.UTF8, "application/json"));
 
         string text;
         HttpStatusCode status;
@@ -158,7 +158,7 @@ public static class WebTransferService
         var code = root.TryGetProperty("code", out var c) && c.TryGetInt32(out var ci) ? ci : -1;
         if (code != 200)
             throw new InvalidOperationException(root.TryGetProperty("message", out var m) ? m.GetString() ?? "请求失败" : "请求失败");
-        return root.TryGetProperty("data", out var data) ? data.Deserialize<T>(Json)! : default!;
+        return root.TryGetProperty("data", out var data) ? data.Deserialize<T>(JsonOptions)! : default!;
     }
 
     /// <summary>上传内容：边写边回报本次写出的字节数。</summary>
