@@ -145,6 +145,7 @@ namespace TeltaVel.Windows
             TxtDeviceName.Text = SettingsHelper.GetDeviceName();
             TxtSavePath.Text = _saveDir;
             CbSaveHistory.IsChecked = SettingsHelper.IsSaveHistoryEnabled();
+            CbAnnounceFocus.IsChecked = FocusAnnouncerService.IsEnabled();
             UpdateStorageUsage();
         }
 
@@ -152,6 +153,7 @@ namespace TeltaVel.Windows
         private void TxtDeviceName_LostFocus(object sender, RoutedEventArgs e)
         {
             SettingsHelper.SetDeviceName(TxtDeviceName.Text);
+            TxtDeviceName.Text = SettingsHelper.GetDeviceName();
         }
 
         private void BtnBrowsePath_Click(object sender, RoutedEventArgs e)
@@ -180,6 +182,8 @@ namespace TeltaVel.Windows
         private void CbAnnounceFocus_Changed(object sender, RoutedEventArgs e)
         {
             bool enabled = CbAnnounceFocus.IsChecked == true;
+            // 打开窗口时按保存的设置勾选，不重复设置也不播报
+            if (enabled == FocusAnnouncerService.IsEnabled()) return;
             FocusAnnouncerService.SetEnabled(enabled);
             SpeechHelper.Speak(enabled ? "已开启焦点快捷键播报" : "已关闭焦点快捷键播报");
         }

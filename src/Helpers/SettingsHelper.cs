@@ -117,11 +117,14 @@ namespace TeltaVel.Windows.Helpers
         public static string GetDeviceName()
         {
             var defaultName = System.Environment.MachineName;
-            return Get(KeyDeviceName, defaultName);
+            var name = Get(KeyDeviceName, defaultName);
+            return string.IsNullOrWhiteSpace(name) ? defaultName : name;
         }
 
         public static void SetDeviceName(string name)
         {
+            // 空白名称不保存，保留原来的名称
+            if (string.IsNullOrWhiteSpace(name)) return;
             Set(KeyDeviceName, name);
         }
 

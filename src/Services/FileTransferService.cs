@@ -92,7 +92,9 @@ public class FileTransferService
 
             State = TransferState.WaitingConfirm;
 
-            var confirmByte = stream.ReadByte();
+            // 异步等待对方确认，取消（令牌或 Stop）即结束等待
+            var answer = new byte[1];
+            var confirmByte = await stream.ReadAsync(answer, _cts.Token) == 1 ? answer[0] : -1;
             // Any value other than 0x01, including -1 when the peer closes, counts as a rejection.
             if (confirmByte != 0x01)
             {
@@ -283,6 +285,7 @@ public class FileTransferService
                 }
             }
 
+            fs.Close();
             State = TransferState.Success;
             // A saved file is reported through ErrorOccurred with the "FILE_SAVED|" prefix
             // followed by the path.

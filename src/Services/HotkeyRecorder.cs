@@ -108,7 +108,10 @@ namespace TeltaVel.Windows.Services
         public void Retarget(HotkeyItem target)
         {
             if (CurrentMode != Mode.Recording) return;
+            // 列表刷新后重新选中同一项（Id 相同的新对象）时保留已录制的按键
+            bool sameItem = Target != null && Target.Id == target.Id;
             Target = target;
+            if (sameItem) return;
             RecordedDisplay = null;
             RecordedModifiers = 0;
             RecordedVirtualKey = 0;

@@ -1,5 +1,6 @@
 // 替身：乐享工具箱插件市场接口。目录是启动时指定的文件夹（--plugins）中的插件包
 // （zip 或 lxp，根目录有 plugin.json，格式见程序的插件开发文档），字段取自各包的 plugin.json。
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.Json;
 using static ApiServer.Reply;
@@ -10,9 +11,11 @@ internal static class PluginCatalog
 {
     public static void Map(RouteGroupBuilder api, string? dir)
     {
+        // 每个插件包被下载的次数（按文件名）
+        var downloads = new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         api.MapGet("/plugins", (HttpRequest r, string? category, string? q) =>
         {
-            var all = Scan(dir, ApiBase(r));
+            var all = Scan(dir, ApiBase(r), downloads);
             var list = all
                 .Where(p => string.IsNullOrEmpty(category) || p.category == category)
                 .Where(p => string.IsNullOrEmpty(q)
@@ -30,9 +33,9 @@ internal static class PluginCatalog
         api.MapGet("/plugins/{file}/download", (string file) =>
         {
             var path = dir == null ? null : Path.Combine(dir, Path.GetFileName(file));
-            return path != null && IsPackage(path) && File.Exists(path)
-                ? Results.File(Path.GetFullPath(path), "application/octet-stream", Path.GetFileName(path))
-                : Results.NotFound();
+            if (path == null || !IsPackage(path) || !File.Exists(path)) return Results.NotFound();
+            downloads.AddOrUpdate(Path.GetFileName(path), 1, (_, n) => n + 1);
+            return Results.File(Path.GetFullPath(path), "application/octet-stream", Path.GetFileName(path));
         });
     }
 
@@ -40,9 +43,9 @@ internal static class PluginCatalog
         path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".lxp", StringComparison.OrdinalIgnoreCase);
 
     private record Entry(string id, string name, string version, string author, string description, string category,
-        string type, string platform, long file_size, string download_url, string updated_at);
+        string type, string platform, long file_size, string download_url, string updated_at, int download_count, string min_app_version);
 
-    private static List<Entry> Scan(string? dir, string apiBase)
+    private static List<Entry> Scan(string? dir, string apiBase, ConcurrentDictionary<string, int> downloads)
     {
         var list = new List<Entry>();
         if (dir == null || !Directory.Exists(dir)) return list;
@@ -59,9 +62,15 @@ internal static class PluginCatalog
                 var platforms = m.TryGetProperty("supportedPlatforms", out var pl) && pl.ValueKind == JsonValueKind.Array
                     ? pl.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : new List<string>();
                 var file = new FileInfo(path);
+                var minApp = m.TryGetProperty("compatibility", out var c) && c.ValueKind == JsonValueKind.Object
+                             && c.TryGetProperty("appVersion", out var av) && av.ValueKind == JsonValueKind.Object
+                             && av.TryGetProperty("minAppVersion", out var mv) && mv.ValueKind == JsonValueKind.String
+                    ? mv.GetString()! : "";
                 list.Add(new Entry(S("id"), S("name"), S("version"), S("author"), S("description"), S("category"), S("type"),
-                    platforms.Count == 1 ? platforms[0] : platforms.Count > 1 ? "all" : "",
-                    file.Length, $"{apiBase}/plugins/{Uri.EscapeDataString(file.Name)}/download", Time(file.LastWriteTime)));
+                    // 多个平台中有 windows 时为 all，否则取列出的第一个平台
+                    platforms.Count > 1 && platforms.Contains("windows") ? "all" : platforms.FirstOrDefault() ?? "",
+                    file.Length, $"{apiBase}/plugins/{Uri.EscapeDataString(file.Name)}/download", Time(file.LastWriteTime),
+                    downloads.GetValueOrDefault(file.Name), minApp));
             }
             catch (Exception ex) when (ex is InvalidDataException or JsonException or IOException)
             {

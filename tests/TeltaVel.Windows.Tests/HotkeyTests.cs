@@ -89,6 +89,27 @@ public class HotkeyTests
     }
 
     [Fact]
+    public void RetargetToTheSameItemKeepsTheRecordingAndToAnotherClearsIt()
+    {
+        Hm.RestoreDefaults();
+        var recorder = HotkeyRecorder.Instance;
+
+        // 设置窗口录制后刷新列表，重新选中同一项（Id 相同的新对象）
+        recorder.Enter(Item("设置"));
+        recorder.Record(Ctrl | Shift, 0x53, "Ctrl+Shift+S");
+        recorder.Retarget(Item("设置"));
+        recorder.Commit();
+        Assert.Equal("Ctrl+Shift+S", Item("设置").Display);
+
+        recorder.Enter(Item("插件市场"));
+        recorder.Record(Ctrl | Shift, 0x4D, "Ctrl+Shift+M");
+        recorder.Retarget(Item("显示主界面"));
+        recorder.Commit();
+        Assert.Equal(("Ctrl+Alt+P", "Ctrl+Alt+H"), (Item("插件市场").Display, Item("显示主界面").Display));
+        Hm.RestoreDefaults();
+    }
+
+    [Fact]
     public void AnotherProgramsBindingIsListedAndRemovedWhenDisabled()
     {
         // ScopedHotkeyService 在 Alt+空格 录制并确认后保存的绑定

@@ -10,27 +10,31 @@ namespace TeltaVel.Windows.Tests;
 /// <summary>局域网互传（只在 127.0.0.1 上）：发送、接收时确认或拒绝、发现应答，以及本地传输记录。</summary>
 public class LanTransferTests
 {
-    /// <summary>像互传页面那样：在 ReceiveRequest 事件里直接接受或拒绝。</summary>
+    /// <summary>像互传页面那样：在 ReceiveRequest 事件里直接接受或拒绝（null：不作答）。</summary>
     private sealed class Receiver : IAsyncDisposable
     {
         public readonly FileTransferService Service = new();
         public readonly string Dir = TestEnvironment.NewDir("recv");
         public readonly List<(string Sender, string File, long Size)> Requests = new();
+        /// <summary>FILE_SAVED 到达时文件的大小，即页面记入历史的大小</summary>
+        public readonly List<long> SizesAtSave = new();
         private readonly CancellationTokenSource _cts = new();
         private readonly Task _loop;
         private TaskCompletionSource<string> _saved = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        public Receiver(bool accept)
+        public Receiver(bool? accept)
         {
             Service.ReceiveRequest += (sender, file, size) =>
             {
                 Requests.Add((sender, file, size));
-                if (accept) _ = Service.AcceptFileAsync();
-                else Service.RejectFile();
+                if (accept == true) _ = Service.AcceptFileAsync();
+                else if (accept == false) Service.RejectFile();
             };
             Service.ErrorOccurred += msg =>
             {
-                if (msg.StartsWith("FILE_SAVED|")) _saved.TrySetResult(msg.Substring(11));
+                if (!msg.StartsWith("FILE_SAVED|")) return;
+                SizesAtSave.Add(new FileInfo(msg.Substring(11)).Length);
+                _saved.TrySetResult(msg.Substring(11));
             };
             _loop = Service.StartReceiveAsync(Dir, "接收方", _cts.Token);
         }
@@ -77,6 +81,7 @@ public class LanTransferTests
         Assert.Equal(Path.Combine(receiver.Dir, "报告.bin"), first);
         Assert.Equal(data, File.ReadAllBytes(first));
         Assert.Equal(Path.Combine(receiver.Dir, "报告_1.bin"), second);
+        Assert.Equal(new[] { 300_000L, 300_000L }, receiver.SizesAtSave);
         Assert.True(progress.Count > 1);
         Assert.Equal(100, progress[^1]);
     }
@@ -90,6 +95,23 @@ public class LanTransferTests
 
         Assert.Equal(FileTransferService.TransferState.Rejected, sender.State);
         Assert.Single(receiver.Requests);
+        Assert.Empty(Directory.GetFiles(receiver.Dir));
+    }
+
+    [Fact]
+    public async Task SenderWaitingForTheAnswerEndsWhenItsTokenIsCancelled()
+    {
+        await using var receiver = new Receiver(accept: null);
+        var sender = new FileTransferService();
+        var waiting = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        sender.StateChanged += s => { if (s == FileTransferService.TransferState.WaitingConfirm) waiting.TrySetResult(); };
+        using var cts = new CancellationTokenSource();
+
+        var send = sender.SendFileAsync("127.0.0.1", "发送方", new MemoryStream(new byte[10]), "a.txt", 10, cts.Token);
+        await waiting.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        cts.Cancel();
+
+        await send.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Empty(Directory.GetFiles(receiver.Dir));
     }
 

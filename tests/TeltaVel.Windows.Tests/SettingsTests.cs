@@ -36,6 +36,9 @@ public class SettingsTests
         var saved = SavedFile();
         Assert.Equal(("书房电脑", "/tmp/接收", "true"), (saved["device_name"], saved["transfer_path"], saved["performance_mode"]));
         Assert.True(SettingsHelper.IsPerformanceMode());
+        // 清空的设备名称框不改变名称
+        SettingsHelper.SetDeviceName(" ");
+        Assert.Equal("书房电脑", SettingsHelper.GetDeviceName());
         SettingsHelper.SetDeviceName(Environment.MachineName);
         SettingsHelper.SetPerformanceMode(false);
     }
