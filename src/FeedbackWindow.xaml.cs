@@ -212,7 +212,7 @@ namespace TeltaVel.Windows
             : Phone;
         public string StatusText => Status switch
         {
-            "pending" => "进行中",
+            "pending" => "待处理",
             "processing" => "处理中",
             "done" => "已完成",
             "abandoned" => "已放弃",

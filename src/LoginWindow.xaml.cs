@@ -180,7 +180,8 @@ namespace TeltaVel.Windows
             {
                 try
                 {
-                    var root = JsonDocument.Parse(resp).RootElement;
+                    using var doc = JsonDocument.Parse(resp);
+                    var root = doc.RootElement;
                     if (root.TryGetProperty("code", out var codeEl) && codeEl.GetInt32() == 200)
                     {
                         StartCodeCountdown();
@@ -304,7 +305,8 @@ namespace TeltaVel.Windows
             {
                 try
                 {
-                    var root = JsonDocument.Parse(resp).RootElement;
+                    using var doc = JsonDocument.Parse(resp);
+                    var root = doc.RootElement;
                     // Success needs code 200 and a "data" object holding a non-empty token;
                     // anything else falls through to the server message or "登录失败".
                     if (root.TryGetProperty("code", out var codeEl) && codeEl.GetInt32() == 200 && root.TryGetProperty("data", out var data2))
@@ -391,7 +393,8 @@ namespace TeltaVel.Windows
             {
                 try
                 {
-                    var root = JsonDocument.Parse(resp).RootElement;
+                    using var doc = JsonDocument.Parse(resp);
+                    var root = doc.RootElement;
                     if (root.TryGetProperty("code", out var codeEl) && codeEl.GetInt32() == 200 && root.TryGetProperty("data", out var data))
                     {
                         var sessionId = data.TryGetProperty("session_id", out var sid) ? sid.GetString() ?? "" : "";

@@ -118,7 +118,7 @@ public partial class PluginDetailWindow : Window
                     {
                         var cb = new CheckBox
                         {
-                            Content = current == "true",
+                            Content = setting.Name,
                             IsChecked = string.Equals(current, "true", StringComparison.OrdinalIgnoreCase),
                             FontSize = 13,
                             Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xCC, 0xFF, 0xFF, 0xFF))
@@ -312,8 +312,8 @@ public partial class PluginDetailWindow : Window
     private void BtnRun_Click(object sender, RoutedEventArgs e)
     {
         // Run prefers the first declared action. Only a plugin with no actions falls back to
-        // launching the native exe with an empty action id. Actions is dereferenced here without a
-        // null check.
+        // launching the native exe with an empty action id. PluginManager gives every loaded plugin
+        // an Actions list, even when the manifest has "actions": null.
         if (_plugin.Actions.Count > 0)
             _pm.ExecutePluginAction(_plugin.Id, _plugin.Actions[0].Id);
         else

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
+using QRCoder;
 using TeltaVel.Windows.Helpers;
 
 namespace TeltaVel.Windows;
@@ -40,7 +41,7 @@ public partial class QrLoginWindow : Window
             var result = await ApiClient.PostAsync("/qrcode/generate", bodyJson);
             if (result != null)
             {
-                var doc = JsonDocument.Parse(result);
+                using var doc = JsonDocument.Parse(result);
                 var root = doc.RootElement;
                 if (root.TryGetProperty("code", out var codeEl) && codeEl.GetInt32() == 200 &&
                     root.TryGetProperty("data", out var data))
@@ -59,46 +60,32 @@ public partial class QrLoginWindow : Window
             return;
         }
 
-        // 2. 下载二维码图片并显示
+        // 2. 在本机生成二维码图片并显示（会话ID 不发给任何外部服务）
         var qrData = _sessionId;
-        var qrTemplates = new[]
-        {
-                    $"https://api.liantu.com/v2/qrcode.php?text={Uri.EscapeDataString(qrData)}&size=200",
-                    $"https://api.qrserver.com/v1/create-qr-code/?size=200x200&data={Uri.EscapeDataString(qrData)}",
-                    $"https://api.pwmqr.com/qrcode/create/?url={Uri.EscapeDataString(qrData)}&size=200",
-                    $"https://api.xygeng.cn/API/qrcode.php?text={Uri.EscapeDataString(qrData)}&size=200",
-                    $"https://api.nbhao.org/v1/qrcode/make?text={Uri.EscapeDataString(qrData)}&size=200",
-                };
         bool loaded = false;
-        using var httpClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-        foreach (var url in qrTemplates)
+        try
         {
-            try
-            {
-                var imgData = await httpClient.GetByteArrayAsync(url);
-                if (imgData.Length < 100) continue;
-                using var stream = new MemoryStream(imgData);
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.StreamSource = stream;
-                bitmap.EndInit();
-                bitmap.Freeze();
+            var imgData = PngByteQRCodeHelper.GetQRCode(qrData, QRCodeGenerator.ECCLevel.M, 8);
+            using var stream = new MemoryStream(imgData);
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.StreamSource = stream;
+            bitmap.EndInit();
+            bitmap.Freeze();
 
-                QrImage.Source = bitmap;
-                QrImage.Visibility = Visibility.Visible;
-                TxtQrStatus.Visibility = Visibility.Collapsed;
-                TxtHint.Text = $"请使用乐享工具箱手机版\n扫描二维码确认登录\n\n会话ID: {_sessionId}";
-                ProgressBar.Visibility = Visibility.Collapsed;
-                loaded = true;
-                break;
-            }
-            catch { continue; }
+            QrImage.Source = bitmap;
+            QrImage.Visibility = Visibility.Visible;
+            TxtQrStatus.Visibility = Visibility.Collapsed;
+            TxtHint.Text = $"请使用乐享工具箱手机版\n扫描二维码确认登录\n\n会话ID: {_sessionId}";
+            ProgressBar.Visibility = Visibility.Collapsed;
+            loaded = true;
         }
+        catch { }
 
         if (!loaded)
         {
-            // 所有接口都失败，提示手动输入会话ID
+            // 生成失败，提示手动输入会话ID
             TxtQrStatus.Text = "请手动输入";
             TxtHint.Text = $"二维码生成失败，请手动输入以下会话ID：\n\n{_sessionId}";
             ProgressBar.Visibility = Visibility.Collapsed;
@@ -133,7 +120,7 @@ public partial class QrLoginWindow : Window
 
                 try
                 {
-                    var doc = JsonDocument.Parse(result);
+                    using var doc = JsonDocument.Parse(result);
                     var root = doc.RootElement;
                     if (root.TryGetProperty("data", out var data))
                     {

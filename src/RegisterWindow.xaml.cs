@@ -72,7 +72,7 @@ public partial class RegisterWindow : Window
     private void BtnSendCode_Click(object sender, RoutedEventArgs e)
     {
         var account = TxtAccount.Text.Trim();
-        if (!ValidateAccount(account, false)) return;
+        if (!ValidateAccount(account)) return;
         _ = SendCodeAsync(account);
     }
 

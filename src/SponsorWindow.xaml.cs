@@ -70,12 +70,12 @@ public partial class SponsorWindow : Window {
     }
 
     /// <summary>
-    /// Accepts a JSON number or a numeric string; anything else gives 0. String parsing follows the
-    /// current culture.
+    /// Accepts a JSON number or a numeric string; anything else gives 0. A string is read with the
+    /// invariant culture, so the decimal mark is always a dot.
     /// </summary>
     private static double ParseAmount(JsonElement el) {
         if (el.ValueKind == JsonValueKind.Number) return el.GetDouble();
-        if (el.ValueKind == JsonValueKind.String && double.TryParse(el.GetString(), out var d)) return d;
+        if (el.ValueKind == JsonValueKind.String && double.TryParse(el.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) return d;
         return 0;
     }
 }

@@ -10,9 +10,10 @@ public partial class ToastWindow : Window {
     ToastWindow() {
         InitializeComponent();
         ShowInTaskbar = false;
-        // Each toast closes itself about 2.6 s after Show starts the timer.
+        // Each toast closes itself about 2.6 s after Show starts the timer; the timer stops at its
+        // first tick.
         _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(2600) };
-        _timer.Tick += (_, _) => Close();
+        _timer.Tick += (_, _) => { _timer.Stop(); Close(); };
     }
     public static void Show(string message) {
         // Invoke lets callers on any thread use this. It does nothing when there is no

@@ -283,7 +283,8 @@ namespace TeltaVel.Windows
 
             try
             {
-                var root = JsonDocument.Parse(json).RootElement;
+                using var doc = JsonDocument.Parse(json);
+                var root = doc.RootElement;
                 int code = root.TryGetProperty("code", out var codeEl) ? codeEl.GetInt32() : -1;
 
                 if (code == 401)

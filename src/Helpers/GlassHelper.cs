@@ -84,6 +84,8 @@ namespace TeltaVel.Windows.Helpers
             try
             {
                 var hwnd = new WindowInteropHelper(window).EnsureHandle();
+                // 移除 ApplyGlass 加的钩子，系统合成变化时不再重新应用毛玻璃
+                HwndSource.FromHwnd(hwnd)?.RemoveHook(WndProc);
                 var accent = new AccentPolicy
                 {
                     AccentState = AccentState.ACCENT_DISABLED,
@@ -176,7 +178,8 @@ namespace TeltaVel.Windows.Helpers
                 };
                 int result = SetWindowCompositionAttribute(hwnd, ref data);
                 Marshal.FreeHGlobal(ptr);
-                return result == 0;
+                // SetWindowCompositionAttribute 成功时返回非零
+                return result != 0;
             }
             catch { return false; }
         }

@@ -62,13 +62,15 @@ public class DeviceDiscovery
                 catch { }
 
                 var startTime = DateTime.UtcNow;
+                // The async receive ignores ReceiveTimeout, so this round's token ends the wait
+                // after 3000 ms even when no device answers, and the next broadcast goes out.
+                using var round = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+                round.CancelAfter(3000);
                 while (!_cts.Token.IsCancellationRequested && (DateTime.UtcNow - startTime).TotalMilliseconds < 3000)
                 {
                     try
                     {
-                        // The cancellable ReceiveAsync is what ends the loop on cancel; the 3000
-                        // ms window is only checked between datagrams.
-                        var result = await _discoverClient.ReceiveAsync(_cts.Token);
+                        var result = await _discoverClient.ReceiveAsync(round.Token);
                         var response = Encoding.UTF8.GetString(result.Buffer);
                         // Replies have the form "RETROBOX_RESPONSE <name>"; the name after the
                         // prefix is trimmed, and an empty one becomes "未知设备".
@@ -83,6 +85,7 @@ public class DeviceDiscovery
                         }
                     }
                     catch (SocketException) { }
+                    catch (OperationCanceledException) when (!_cts.Token.IsCancellationRequested) { break; }
                     catch (OperationCanceledException) { return; }
                 }
             }

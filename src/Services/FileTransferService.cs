@@ -29,6 +29,7 @@ public class FileTransferService
     private string _pendingFileName = "";
     private long _pendingFileSize;
     private string _pendingSaveDir = "";
+    private readonly object _pendingLock = new();
 
     public enum TransferState
     {
@@ -76,13 +77,12 @@ public class FileTransferService
 
             // 协议: 发送请求
             stream.WriteByte(0x01); // 传输请求
-            var nameBytes = Encoding.UTF8.GetBytes(senderName);
-            // The length is cast to one byte, so a UTF-8 name longer than 255 bytes gives the
-            // wrong prefix and breaks the framing.
+            // The length is one byte, so NameBytes shortens a UTF-8 name longer than 255 bytes.
+            var nameBytes = NameBytes(senderName);
             stream.WriteByte((byte)nameBytes.Length);
             stream.Write(nameBytes);
 
-            var fileNameBytes = Encoding.UTF8.GetBytes(fileName);
+            var fileNameBytes = NameBytes(fileName);
             stream.WriteByte((byte)fileNameBytes.Length);
             stream.Write(fileNameBytes);
 
@@ -212,13 +212,17 @@ public class FileTransferService
             var fileSizeBytes = ReadFully(stream, 8);
             var fileSize = BytesToLong(fileSizeBytes);
 
-            // There is only one pending slot; a new request replaces the one before it without
-            // closing that client.
-            _pendingClient = client;
-            _pendingStream = stream;
-            _pendingFileName = fileName;
-            _pendingFileSize = fileSize;
-            _pendingSaveDir = saveDir;
+            // There is only one pending slot; a new request replaces an unanswered one and closes
+            // that client, so its sender sees a rejection.
+            lock (_pendingLock)
+            {
+                _pendingClient?.Close();
+                _pendingClient = client;
+                _pendingStream = stream;
+                _pendingFileName = fileName;
+                _pendingFileSize = fileSize;
+                _pendingSaveDir = saveDir;
+            }
 
             // The pending fields are set before the event is raised, so AcceptFileAsync or
             // RejectFile called synchronously from a handler acts on this connection.
@@ -237,13 +241,26 @@ public class FileTransferService
     /// </summary>
     public async Task AcceptFileAsync()
     {
-        if (_pendingClient == null || _pendingStream == null) return;
+        // Takes the pending request out of the slot, so a request that arrives during the
+        // transfer neither changes nor closes it.
+        TcpClient? client;
+        NetworkStream? stream;
+        string fileName, saveDir;
+        long fileSize;
+        lock (_pendingLock)
+        {
+            (client, stream, fileName, fileSize, saveDir) =
+                (_pendingClient, _pendingStream, _pendingFileName, _pendingFileSize, _pendingSaveDir);
+            _pendingClient = null;
+            _pendingStream = null;
+        }
+        if (client == null || stream == null) return;
         try
         {
-            _pendingStream.WriteByte(0x01);
-            _pendingStream.Flush();
+            stream.WriteByte(0x01);
+            stream.Flush();
 
-            var startMarker = _pendingStream.ReadByte();
+            var startMarker = stream.ReadByte();
             if (startMarker == -1)
             {
                 ErrorOccurred?.Invoke("发送方已断开连接");
@@ -257,27 +274,27 @@ public class FileTransferService
 
             State = TransferState.Transferring;
 
-            if (!Directory.Exists(_pendingSaveDir))
-                Directory.CreateDirectory(_pendingSaveDir);
+            if (!Directory.Exists(saveDir))
+                Directory.CreateDirectory(saveDir);
 
-            var filePath = GetUniqueFilePath(_pendingSaveDir, _pendingFileName);
+            var filePath = GetUniqueFilePath(saveDir, fileName);
 
             using var fs = File.Create(filePath);
             var buffer = new byte[BufferSize];
             long totalReceived = 0;
             int lastPercent = 0;
 
-            // Stops at the announced size or when the sender closes; a short file still reports
-            // Success.
-            while (totalReceived < _pendingFileSize)
+            // Stops at the announced size or when the sender closes; a short file is deleted and
+            // reported as an error.
+            while (totalReceived < fileSize)
             {
-                var bytesRead = await _pendingStream.ReadAsync(buffer, _cts?.Token ?? CancellationToken.None);
+                var bytesRead = await stream.ReadAsync(buffer, _cts?.Token ?? CancellationToken.None);
                 if (bytesRead == 0) break;
 
                 await fs.WriteAsync(buffer.AsMemory(0, bytesRead));
                 totalReceived += bytesRead;
 
-                var percent = (int)(totalReceived * 100 / _pendingFileSize);
+                var percent = (int)(totalReceived * 100 / fileSize);
                 if (percent != lastPercent)
                 {
                     lastPercent = percent;
@@ -286,6 +303,11 @@ public class FileTransferService
             }
 
             fs.Close();
+            if (totalReceived < fileSize)
+            {
+                File.Delete(filePath);
+                throw new IOException("发送方已断开连接，文件未接收完整");
+            }
             State = TransferState.Success;
             // A saved file is reported through ErrorOccurred with the "FILE_SAVED|" prefix
             // followed by the path.
@@ -298,9 +320,7 @@ public class FileTransferService
         }
         finally
         {
-            _pendingClient?.Close();
-            _pendingClient = null;
-            _pendingStream = null;
+            client.Close();
         }
     }
 
@@ -309,21 +329,24 @@ public class FileTransferService
     /// </summary>
     public void RejectFile()
     {
-        try
+        lock (_pendingLock)
         {
-            if (_pendingStream != null && (_pendingClient?.Connected ?? false))
+            try
             {
-                _pendingStream.WriteByte(0x00);
-                _pendingStream.Flush();
+                if (_pendingStream != null && (_pendingClient?.Connected ?? false))
+                {
+                    _pendingStream.WriteByte(0x00);
+                    _pendingStream.Flush();
+                }
             }
-        }
-        catch { }
-        finally
-        {
-            _pendingClient?.Close();
-            _pendingClient = null;
-            _pendingStream = null;
-            State = TransferState.Idle;
+            catch { }
+            finally
+            {
+                _pendingClient?.Close();
+                _pendingClient = null;
+                _pendingStream = null;
+                State = TransferState.Idle;
+            }
         }
     }
 
@@ -352,6 +375,16 @@ public class FileTransferService
             bytesRead += read;
         }
         return buffer;
+    }
+
+    /// <summary>名称的 UTF-8 字节，超过 255 字节时从扩展名之前逐字截短。</summary>
+    private static byte[] NameBytes(string name)
+    {
+        var ext = Path.GetExtension(name);
+        var stem = name[..^ext.Length];
+        while (stem.Length > 0 && Encoding.UTF8.GetByteCount(stem + ext) > 255)
+            stem = stem[..^1];
+        return Encoding.UTF8.GetBytes(stem + ext);
     }
 
     private static string SanitizeFileName(string name)

@@ -16,6 +16,8 @@ public static class ForegroundAppDetector
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hWnd, out uint lpdwProcessId);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern uint QueryFullProcessImageName(nint hProcess, uint dwFlags, StringBuilder lpExeName, ref uint lpdwSize);
+    [DllImport("kernel32.dll")] private static extern nint OpenProcess(uint dwDesiredAccess, bool bInheritHandle, uint dwProcessId);
+    [DllImport("kernel32.dll")] private static extern bool CloseHandle(nint hObject);
 
     private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
 
@@ -39,16 +41,21 @@ public static class ForegroundAppDetector
             }
             catch
             {
+                // Process.Handle asks for full access, which an elevated process denies; the
+                // limited-query right is enough for the image name.
+                var hProcess = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+                if (hProcess == 0) return "";
                 try
                 {
                     var sb = new StringBuilder(1024);
                     // In and out size in characters; on success the call writes the real length
                     // back into it.
                     uint cap = (uint)sb.Capacity;
-                    if (QueryFullProcessImageName(proc.Handle, 0, sb, ref cap) != 0)
+                    if (QueryFullProcessImageName(hProcess, 0, sb, ref cap) != 0)
                         return sb.ToString();
                 }
                 catch { }
+                finally { CloseHandle(hProcess); }
                 return "";
             }
         }

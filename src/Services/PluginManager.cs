@@ -79,6 +79,7 @@ namespace TeltaVel.Windows.Services
                 if (info == null || string.IsNullOrEmpty(info.Id) || string.IsNullOrEmpty(info.Name))
                     return null;
                 info.PluginDir = pluginDir;
+                info.Actions ??= new List<PluginAction>();
                 info.Enabled = ReadPluginEnabled(info);
                 CheckOfficialPlugin(info);
                 InitializePluginSettings(info);
@@ -99,9 +100,9 @@ namespace TeltaVel.Windows.Services
 
         public bool InstallPlugin(string pluginFilePath)
         {
+            var tempDir = Path.Combine(Path.GetTempPath(), "lx_plugin_" + Guid.NewGuid().ToString("N"));
             try
             {
-                var tempDir = Path.Combine(Path.GetTempPath(), "lx_plugin_" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(tempDir);
                 if (Directory.Exists(pluginFilePath))
                 {
@@ -112,7 +113,7 @@ namespace TeltaVel.Windows.Services
                 {
                     System.IO.Compression.ZipFile.ExtractToDirectory(pluginFilePath, tempDir);
                 }
-                else return false;
+                else { DeleteDirectory(tempDir); return false; }
 
                 var info = LoadPluginFromDir(tempDir);
                 if (info == null) { DeleteDirectory(tempDir); return false; }
@@ -125,7 +126,7 @@ namespace TeltaVel.Windows.Services
                 _loadedPlugins[info.Id] = info;
                 return true;
             }
-            catch { return false; }
+            catch { DeleteDirectory(tempDir); return false; }
         }
 
         public bool UninstallPlugin(string pluginId)
@@ -222,8 +223,13 @@ namespace TeltaVel.Windows.Services
                     startInfo.ArgumentList.Add("--action=" + actionId);
                     Process.Start(startInfo);
                 }
-                catch { }
+                catch { Toast("插件「" + info.Name + "」启动失败"); }
             }
+        }
+
+        private static void Toast(string message)
+        {
+            ToastWindow.Show(message);
         }
 
         public string GetPluginExePath(string pluginId)

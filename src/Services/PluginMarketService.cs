@@ -124,7 +124,7 @@ public static class PluginMarketService
         // 优先用 Content-Disposition 里的文件名（保留正确后缀.zip/.lxp），否则用 name_v版本.lxp
         string fileName = "";
         var cd = resp.Content.Headers.ContentDisposition;
-        if (cd != null && !string.IsNullOrEmpty(cd.FileNameStar)) fileName = System.Net.WebUtility.UrlDecode(cd.FileNameStar.Trim('"'));
+        if (cd != null && !string.IsNullOrEmpty(cd.FileNameStar)) fileName = cd.FileNameStar.Trim('"');
         else if (cd != null && !string.IsNullOrEmpty(cd.FileName)) fileName = cd.FileName.Trim('"');
         if (string.IsNullOrWhiteSpace(fileName)) fileName = $"{p.Name}_v{p.Version}.lxp";
         foreach (char c in Path.GetInvalidFileNameChars()) fileName = fileName.Replace(c, '_');

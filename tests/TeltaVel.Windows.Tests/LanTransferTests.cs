@@ -18,6 +18,8 @@ public class LanTransferTests
         public readonly List<(string Sender, string File, long Size)> Requests = new();
         /// <summary>FILE_SAVED 到达时文件的大小，即页面记入历史的大小</summary>
         public readonly List<long> SizesAtSave = new();
+        /// <summary>ErrorOccurred 报告的其他消息</summary>
+        public readonly List<string> Errors = new();
         private readonly CancellationTokenSource _cts = new();
         private readonly Task _loop;
         private TaskCompletionSource<string> _saved = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -32,7 +34,7 @@ public class LanTransferTests
             };
             Service.ErrorOccurred += msg =>
             {
-                if (!msg.StartsWith("FILE_SAVED|")) return;
+                if (!msg.StartsWith("FILE_SAVED|")) { Errors.Add(msg); return; }
                 SizesAtSave.Add(new FileInfo(msg.Substring(11)).Length);
                 _saved.TrySetResult(msg.Substring(11));
             };
@@ -113,6 +115,27 @@ public class LanTransferTests
 
         await send.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Empty(Directory.GetFiles(receiver.Dir));
+    }
+
+    [Fact]
+    public async Task SenderThatDisconnectsPartwayLeavesNoFileAndAnError()
+    {
+        await using var receiver = new Receiver(accept: true);
+        using (var tcp = new TcpClient())
+        {
+            await tcp.ConnectAsync(IPAddress.Loopback, FileTransferService.Port);
+            var s = tcp.GetStream();
+            var name = Encoding.UTF8.GetBytes("半截.bin");
+            // 请求：类型 1、发送方名称、文件名、8 字节大端文件大小（声明 1000 字节）
+            s.Write([0x01, 1, (byte)'x', (byte)name.Length, .. name, 0, 0, 0, 0, 0, 0, 0x03, 0xE8]);
+            Assert.Equal(0x01, s.ReadByte());
+            s.Write([0x02, .. new byte[10]]);
+        }
+
+        for (int i = 0; i < 100 && receiver.Errors.Count == 0; i++) await Task.Delay(50);
+        Assert.NotEmpty(receiver.Errors);
+        Assert.Empty(Directory.GetFiles(receiver.Dir));
+        Assert.Equal(FileTransferService.TransferState.Error, receiver.Service.State);
     }
 
     [Fact]

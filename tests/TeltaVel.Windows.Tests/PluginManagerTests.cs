@@ -76,6 +76,18 @@ public class PluginManagerTests
     }
 
     [Fact]
+    public void ManifestWithNullActionsLoadsWithAnEmptyActionList()
+    {
+        var id = "test.noactions." + Guid.NewGuid().ToString("N")[..6];
+        Assert.True(Pm.InstallPlugin(TestEnvironment.Package(TestEnvironment.NewDir("pkg"), "p.zip",
+            $$"""{ "id": "{{id}}", "name": "无动作", "type": "native", "actions": null }""")));
+
+        Pm.ExecutePluginAction(id, "launch");
+
+        Assert.Empty(Pm.GetAllPlugins().Single(x => x.Id == id).Actions);
+    }
+
+    [Fact]
     public void EnableStateAndChangedSettingsAreKeptAcrossRescans()
     {
         var id = "test.enable." + Guid.NewGuid().ToString("N")[..6];
