@@ -61,12 +61,11 @@ public class DeviceDiscovery
                 }
                 catch { }
 
-                var startTime = DateTime.UtcNow;
                 // The async receive ignores ReceiveTimeout, so this round's token ends the wait
                 // after 3000 ms even when no device answers, and the next broadcast goes out.
                 using var round = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
                 round.CancelAfter(3000);
-                while (!_cts.Token.IsCancellationRequested && (DateTime.UtcNow - startTime).TotalMilliseconds < 3000)
+                while (!round.IsCancellationRequested)
                 {
                     try
                     {
