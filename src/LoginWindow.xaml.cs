@@ -273,31 +273,31 @@ namespace TeltaVel.Windows
             ProgressBar.Visibility = Visibility.Visible;
 
             string endpoint;
-            object data;
+            object body;
             // Endpoint and body field names follow the two modes: phone or email key, with
             // password or code.
             if (_isPhoneMode && _isPasswordMode)
             {
                 endpoint = "/login-password";
-                data = new { phone = account, password };
+                body = new { phone = account, password };
             }
             else if (_isPhoneMode && !_isPasswordMode)
             {
                 endpoint = "/login";
-                data = new { phone = account, code };
+                body = new { phone = account, code };
             }
             else if (!_isPhoneMode && _isPasswordMode)
             {
                 endpoint = "/login-email-password";
-                data = new { email = account, password };
+                body = new { email = account, password };
             }
             else
             {
                 endpoint = "/login-email-code";
-                data = new { email = account, code };
+                body = new { email = account, code };
             }
 
-            var resp = await ApiClient.PostAsync(endpoint, JsonSerializer.Serialize(data));
+            var resp = await ApiClient.PostAsync(endpoint, JsonSerializer.Serialize(body));
             BtnLogin.IsEnabled = true;
             ProgressBar.Visibility = Visibility.Collapsed;
 
@@ -309,15 +309,15 @@ namespace TeltaVel.Windows
                     var root = doc.RootElement;
                     // Success needs code 200 and a "data" object holding a non-empty token;
                     // anything else falls through to the server message or "登录失败".
-                    if (root.TryGetProperty("code", out var codeEl) && codeEl.GetInt32() == 200 && root.TryGetProperty("data", out var data2))
+                    if (root.TryGetProperty("code", out var codeEl) && codeEl.GetInt32() == 200 && root.TryGetProperty("data", out var data))
                     {
-                        var token = data2.TryGetProperty("token", out var t) ? t.GetString() ?? "" : "";
+                        var token = data.TryGetProperty("token", out var t) ? t.GetString() ?? "" : "";
                         if (!string.IsNullOrEmpty(token))
                         {
                             SettingsHelper.SetUserToken(token);
                             // default(JsonElement) has ValueKind Undefined, so a missing "user"
                             // falls back to the typed account below.
-                            var user = data2.TryGetProperty("user", out var u) ? u : default;
+                            var user = data.TryGetProperty("user", out var u) ? u : default;
                             // The stored phone comes from the server user object when present,
                             // otherwise from what was typed, which in e-mail mode is the e-mail
                             // address.

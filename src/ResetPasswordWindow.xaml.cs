@@ -158,8 +158,8 @@ public partial class ResetPasswordWindow : Window {
         if (result != null) {
             try {
                 var json = JsonDocument.Parse(result).RootElement;
-                int code2 = json.TryGetProperty("code", out var c) ? c.GetInt32() : 0;
-                if (code2 == 200) {
+                int replyCode = json.TryGetProperty("code", out var c) ? c.GetInt32() : 0;
+                if (replyCode == 200) {
                     MessageBox.Show("密码重置成功，请重新登录", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                     // The window only closes on code 200.
                     Close();

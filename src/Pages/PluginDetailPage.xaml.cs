@@ -16,18 +16,18 @@ namespace TeltaVel.Windows.Pages
         /// Never null; the constructor substitutes an empty MarketPlugin so BindData and the
         /// install handler can read fields without null checks.
         /// </summary>
-        private readonly PluginMarketService.MarketPlugin _p;
+        private readonly PluginMarketService.MarketPlugin _plugin;
 
         public PluginDetailPage(PluginMarketService.MarketPlugin plugin)
         {
             InitializeComponent();
-            _p = plugin ?? new PluginMarketService.MarketPlugin();
+            _plugin = plugin ?? new PluginMarketService.MarketPlugin();
             BindData();
         }
 
         private void BindData()
         {
-            var p = _p;
+            var p = _plugin;
             TxtName.Text = string.IsNullOrWhiteSpace(p.Name) ? "未知插件" : p.Name;
             BadgeOfficial.Visibility = p.Official ? Visibility.Visible : Visibility.Collapsed;
             TxtVersion.Text = "版本 " + (string.IsNullOrWhiteSpace(p.Version) ? "1.0.0" : p.Version);
@@ -56,7 +56,7 @@ namespace TeltaVel.Windows.Pages
 
         private async void BtnInstall_Click(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(_p.DownloadUrl))
+            if (string.IsNullOrWhiteSpace(_plugin.DownloadUrl))
             {
                 MessageBox.Show("该插件暂无下载链接。", "提示");
                 return;
@@ -76,7 +76,7 @@ namespace TeltaVel.Windows.Pages
                     // Download runs off the UI thread; progress callbacks arrive on a worker
                     // thread, so each update is marshalled back through Dispatcher.Invoke.
                     string path = await Task.Run(() =>
-                        PluginMarketService.DownloadAsync(_p, tmp, pct =>
+                        PluginMarketService.DownloadAsync(_plugin, tmp, pct =>
                         {
                             Dispatcher.Invoke(() =>
                             {

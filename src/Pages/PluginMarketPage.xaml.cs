@@ -172,7 +172,7 @@ namespace TeltaVel.Windows.Pages
             {
                 // Passes the original MarketPlugin, not the display strings, so the detail page
                 // applies its own fallbacks.
-                NavigationService?.Navigate(new PluginDetailPage(row.P));
+                NavigationService?.Navigate(new PluginDetailPage(row.Plugin));
             }
         }
 
@@ -193,7 +193,7 @@ namespace TeltaVel.Windows.Pages
                 string size = p.FileSize > 0 ? " · " + LocalTransferHistory.FormatSize(p.FileSize) : "";
                 target.Add(new Row
                 {
-                    P = p,
+                    Plugin = p,
                     TitleLine = p.Name + (p.Official ? " ✓官方" : ""),
                     DescLine = string.IsNullOrWhiteSpace(p.Description) ? "暂无描述" : p.Description,
                     MetaLine = $"v{Or(p.Version, "1.0.0")} · {type} · 作者 {Or(p.Author, "未知")}{size}"
@@ -224,7 +224,7 @@ namespace TeltaVel.Windows.Pages
             public string TitleLine { get; set; } = "";
             public string DescLine { get; set; } = "";
             public string MetaLine { get; set; } = "";
-            public PluginMarketService.MarketPlugin P { get; set; } = new PluginMarketService.MarketPlugin();
+            public PluginMarketService.MarketPlugin Plugin { get; set; } = new PluginMarketService.MarketPlugin();
         }
     }
 }

@@ -180,7 +180,7 @@ namespace TeltaVel.Windows.Pages
                     var codeTxt = string.IsNullOrEmpty(s.Code) ? "" : "  授权码 " + s.Code;
                     _web.Add(new WebRow
                     {
-                        S = s,
+                        Share = s,
                         Display = $"[{s.StatusText}] {s.FileCount}个文件 {LocalTransferHistory.FormatSize(s.TotalBytes)}  {s.DurationDays}天  到期 {s.ExpireAt}{codeTxt}"
                     });
                 }
@@ -214,7 +214,7 @@ namespace TeltaVel.Windows.Pages
             try
             {
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(15));
-                var d = await Task.Run(() => WebTransferService.GetDetailAsync(row.S.Id, cts.Token));
+                var d = await Task.Run(() => WebTransferService.GetDetailAsync(row.Share.Id, cts.Token));
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine($"状态：{d.StatusText}");
                 sb.AppendLine($"有效期：{d.DurationDays} 天");
@@ -247,7 +247,7 @@ namespace TeltaVel.Windows.Pages
             }
             // Only "active" and "queued" shares are offered for cancel. Any other status,
             // including the placeholder row's default, stops here before the server is contacted.
-            if (row.S.Status != "active" && row.S.Status != "queued")
+            if (row.Share.Status != "active" && row.Share.Status != "queued")
             {
                 MessageBox.Show("只有进行中或排队中的分享可以取消。", "提示");
                 return;
@@ -258,7 +258,7 @@ namespace TeltaVel.Windows.Pages
             try
             {
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(15));
-                await Task.Run(() => WebTransferService.CancelAsync(row.S.Id, cts.Token));
+                await Task.Run(() => WebTransferService.CancelAsync(row.Share.Id, cts.Token));
                 // The reload follows the toast so the list shows the status returned by the server
                 // after the change.
                 Toast("已取消分享");
@@ -283,7 +283,7 @@ namespace TeltaVel.Windows.Pages
             try
             {
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(15));
-                await Task.Run(() => WebTransferService.DeleteAsync(row.S.Id, cts.Token));
+                await Task.Run(() => WebTransferService.DeleteAsync(row.Share.Id, cts.Token));
                 Toast("已删除");
                 await LoadWeb();
             }
@@ -311,7 +311,7 @@ namespace TeltaVel.Windows.Pages
         }
         private class WebRow
         {
-            public ShareSummary S = new ShareSummary();
+            public ShareSummary Share = new ShareSummary();
             public string Display { get; set; } = "";
         }
     }

@@ -365,12 +365,12 @@ public sealed class GlobalSearchService
         }
 
         // 系统工具
-        var special = Environment.GetFolderPath(Environment.SpecialFolder.System);
+        var systemDir = Environment.GetFolderPath(Environment.SpecialFolder.System);
         list.Add(new SearchEntry
         {
             Title    = "讲述人（Narrator）",
             Type     = SearchEntryType.System,
-            Command  = Path.Combine(special, "Narrator.exe"),
+            Command  = Path.Combine(systemDir, "Narrator.exe"),
             Args     = "",
             Keywords = "讲述人 Narrator 读屏 朗读",
             Source   = "系统",
@@ -379,7 +379,7 @@ public sealed class GlobalSearchService
         {
             Title    = "Windows 激活",
             Type     = SearchEntryType.System,
-            Command  = Path.Combine(special, "slui.exe"),
+            Command  = Path.Combine(systemDir, "slui.exe"),
             Args     = "4",
             Keywords = "激活 slui Windows 激活",
             Source   = "系统",
@@ -388,7 +388,7 @@ public sealed class GlobalSearchService
         {
             Title    = "Windows 版本信息",
             Type     = SearchEntryType.System,
-            Command  = Path.Combine(special, "winver.exe"),
+            Command  = Path.Combine(systemDir, "winver.exe"),
             Args     = "",
             Keywords = "版本 winver Windows 版本",
             Source   = "系统",
@@ -763,12 +763,12 @@ public sealed class GlobalSearchService
         var suffix = bang >= 0 ? aumid.Substring(bang + 1) : "";
 
         // 去掉 "_" 之后的发布者段，只留前面的包名
-        var us = family.Contains('_') ? family.Substring(0, family.IndexOf('_')) : family;
+        var packageName = family.Contains('_') ? family.Substring(0, family.IndexOf('_')) : family;
 
         // For example, "Foo.Bar_8wek!App" gives "Foo.Bar", while "Foo.Bar_8wek!Tool" gives
         // "Foo.Bar Tool". The suffix is added only when it is not the default "App".
         return string.IsNullOrEmpty(suffix) || suffix == "App"
-            ? us
-            : us + " " + suffix;
+            ? packageName
+            : packageName + " " + suffix;
     }
 }

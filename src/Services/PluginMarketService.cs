@@ -85,29 +85,29 @@ public static class PluginMarketService
 
     private static MarketPlugin ParsePlugin(JsonElement el)
     {
-        string? S(string n) => el.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-        long I(string n) => el.TryGetProperty(n, out var v) && v.TryGetInt64(out var x) ? x : 0;
-        int Io(string n) => el.TryGetProperty(n, out var v) && v.TryGetInt32(out var x) ? x : 0;
+        string? ReadString(string n) => el.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        long ReadLong(string n) => el.TryGetProperty(n, out var v) && v.TryGetInt64(out var x) ? x : 0;
+        int ReadInt(string n) => el.TryGetProperty(n, out var v) && v.TryGetInt32(out var x) ? x : 0;
         // 只有 official === true 时才算官方。
-        bool Bo(string n) => el.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.True;
+        bool IsTrue(string n) => el.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.True;
 
         var m = new MarketPlugin();
         if (el.TryGetProperty("id", out var idEl)) m.Id = idEl.ValueKind == JsonValueKind.Number ? idEl.GetRawText() : (idEl.GetString() ?? "");
-        m.Name = S("name") ?? "";
-        m.Version = S("version") ?? "";
-        m.Author = S("author") ?? "";
-        m.Description = S("description") ?? "";
-        m.Category = S("category") ?? "";
-        m.Type = S("type") ?? "";
-        m.Platform = S("platform") ?? "";
-        m.ReleaseNotes = S("release_notes") ?? "";
-        m.MinAppVersion = S("min_app_version") ?? "";
-        m.DownloadUrl = S("download_url") ?? "";
-        m.IconUrl = S("icon_url") ?? "";
-        m.UpdatedAt = S("updated_at") ?? "";
-        m.FileSize = I("file_size");
-        m.DownloadCount = Io("download_count");
-        m.Official = Bo("official");
+        m.Name = ReadString("name") ?? "";
+        m.Version = ReadString("version") ?? "";
+        m.Author = ReadString("author") ?? "";
+        m.Description = ReadString("description") ?? "";
+        m.Category = ReadString("category") ?? "";
+        m.Type = ReadString("type") ?? "";
+        m.Platform = ReadString("platform") ?? "";
+        m.ReleaseNotes = ReadString("release_notes") ?? "";
+        m.MinAppVersion = ReadString("min_app_version") ?? "";
+        m.DownloadUrl = ReadString("download_url") ?? "";
+        m.IconUrl = ReadString("icon_url") ?? "";
+        m.UpdatedAt = ReadString("updated_at") ?? "";
+        m.FileSize = ReadLong("file_size");
+        m.DownloadCount = ReadInt("download_count");
+        m.Official = IsTrue("official");
         return m;
     }
 

@@ -222,7 +222,7 @@ public sealed class ScopedHotkeyService
         if (vk == VK_ESCAPE)
         {
             _currentTarget = null;
-            Phase1(); // 回到等待目标阶段
+            ResumeAwaitingTarget(); // 回到等待目标阶段
             try { SpeechHelper.Speak("请重新选择目标"); } catch { }
             return true;
         }
@@ -247,36 +247,36 @@ public sealed class ScopedHotkeyService
         // When no target was chosen, the key binds to the session snapshot, which is whatever
         // element had focus when recording began. The session snapshot is set on every non-idle
         // path, so the fallback branch below only returns to target selection.
-        var binding = _currentTarget ?? _sessionApp;
-        if (binding != null)
+        var target = _currentTarget ?? _sessionApp;
+        if (target != null)
         {
             var display = BuildDisplay(modifiers, vk);
             // 本次会话同一组合键覆盖（后设置的覆盖前面的）
             _pending.RemoveAll(b => b.Modifiers == modifiers && b.VirtualKey == vk);
             _pending.Add(new Binding
             {
-                AppKey = binding.AppKey,
-                AppTitle = binding.AppTitle,
-                ElementName = string.IsNullOrEmpty(binding.ElementName) ? binding.AutomationId : binding.ElementName,
-                AutomationId = binding.AutomationId,
-                ControlType = binding.ControlType,
+                AppKey = target.AppKey,
+                AppTitle = target.AppTitle,
+                ElementName = string.IsNullOrEmpty(target.ElementName) ? target.AutomationId : target.ElementName,
+                AutomationId = target.AutomationId,
+                ControlType = target.ControlType,
                 Modifiers = modifiers,
                 VirtualKey = vk,
                 Display = display,
                 Enabled = true
             });
             _currentTarget = null;
-            Phase1(); // 回到等待目标阶段，继续录制下一个目标
+            ResumeAwaitingTarget(); // 回到等待目标阶段，继续录制下一个目标
             try { SpeechHelper.Speak($"已记录：{display}。可继续选择下一个目标；设置完后按 Alt 加空格键保存。"); } catch { }
         }
         else
         {
-            Phase1();
+            ResumeAwaitingTarget();
         }
         return true;
     }
 
-    private void Phase1() => CurrentPhase = Phase.AwaitingTarget;
+    private void ResumeAwaitingTarget() => CurrentPhase = Phase.AwaitingTarget;
 
     /// <summary>判断目标是否和启动时是同一个软件（AppKey 相同）</summary>
     private bool SameApp(UiaTargetSnapshot target)
