@@ -29,7 +29,7 @@ namespace TeltaVel.Windows
         /// </summary>
         private void OnSourceInitialized(object? sender, EventArgs e)
         {
-            var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            var hwnd = new WindowInteropHelper(this).Handle;
 
             // CaptionHeight 0 leaves dragging to TitleBar_MouseDown, while the 4-pixel resize
             // border keeps the borderless window resizable.
@@ -88,7 +88,7 @@ namespace TeltaVel.Windows
                     // Releasing capture before WM_NCLBUTTONDOWN/HTCAPTION lets the system drag
                     // loop take over.
                     ReleaseCapture();
-                    SendMessage(new System.Windows.Interop.WindowInteropHelper(this).Handle, 0xA1, 0x02, IntPtr.Zero);
+                    SendMessage(new WindowInteropHelper(this).Handle, 0xA1, 0x02, IntPtr.Zero);
                 }
             }
         }
@@ -119,7 +119,7 @@ namespace TeltaVel.Windows
             Activate();
             // SetForegroundWindow can be refused by the OS; the result is ignored and any
             // exception swallowed.
-            try { SetForegroundWindow(new System.Windows.Interop.WindowInteropHelper(this).Handle); } catch { }
+            try { SetForegroundWindow(new WindowInteropHelper(this).Handle); } catch { }
         }
 
         public void NavigateToPluginMarket()

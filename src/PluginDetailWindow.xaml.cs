@@ -252,7 +252,7 @@ public partial class PluginDetailWindow : Window
             return;
         }
 
-        var items = new System.Collections.Generic.List<string>();
+        var items = new List<string>();
         if (perms.AccessNetwork) items.Add("🌐 网络访问");
         if (perms.AccessFiles) items.Add("📁 文件访问");
         if (perms.AccessTTS) items.Add("🔊 语音播报");

@@ -61,11 +61,10 @@ public partial class QrLoginWindow : Window
         }
 
         // 2. 在本机生成二维码图片并显示（会话ID 不发给任何外部服务）
-        var qrData = _sessionId;
         bool loaded = false;
         try
         {
-            var imgData = PngByteQRCodeHelper.GetQRCode(qrData, QRCodeGenerator.ECCLevel.M, 8);
+            var imgData = PngByteQRCodeHelper.GetQRCode(_sessionId, QRCodeGenerator.ECCLevel.M, 8);
             using var stream = new MemoryStream(imgData);
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
@@ -190,7 +189,7 @@ public partial class QrLoginWindow : Window
         if (e.ChangedButton == MouseButton.Left)
         {
             ReleaseCapture();
-            SendMessage(new System.Windows.Interop.WindowInteropHelper(this).Handle, 0xA1, (IntPtr)0x2, IntPtr.Zero);
+            SendMessage(new System.Windows.Interop.WindowInteropHelper(this).Handle, 0xA1, 0x2, IntPtr.Zero);
         }
     }
 

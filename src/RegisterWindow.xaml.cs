@@ -33,7 +33,7 @@ public partial class RegisterWindow : Window
         if (e.ChangedButton == MouseButton.Left)
         {
             ReleaseCapture();
-            SendMessage(new System.Windows.Interop.WindowInteropHelper(this).Handle, 0xA1, (IntPtr)0x2, IntPtr.Zero);
+            SendMessage(new System.Windows.Interop.WindowInteropHelper(this).Handle, 0xA1, 0x2, IntPtr.Zero);
         }
     }
 

@@ -35,7 +35,7 @@ public partial class SponsorWindow : Window {
 
     private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
 
-    private async System.Threading.Tasks.Task LoadSponsorsAsync() {
+    private async Task LoadSponsorsAsync() {
         ProgressBar.Visibility = Visibility.Visible;
         string? result = await ApiClient.GetAsync("/sponsors/top");
         ProgressBar.Visibility = Visibility.Collapsed;

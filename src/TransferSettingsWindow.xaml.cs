@@ -85,7 +85,7 @@ namespace TeltaVel.Windows
         {
             if (e.ChangedButton != MouseButton.Left) return;
             ReleaseCapture();
-            SendMessage(new WindowInteropHelper(this).Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero);
+            SendMessage(new WindowInteropHelper(this).Handle, WM_NCLBUTTONDOWN, HTCAPTION, IntPtr.Zero);
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)

@@ -74,8 +74,7 @@ namespace TeltaVel.Windows.Helpers
 
                 req.Content = form;
                 var response = await _client.SendAsync(req);
-                var content = await response.Content.ReadAsStringAsync();
-                return response.IsSuccessStatusCode ? content : content;
+                return await response.Content.ReadAsStringAsync();
             }
             catch { return null; }
         }

@@ -45,7 +45,7 @@ namespace TeltaVel.Windows.Helpers
         /// </summary>
         public static void ApplyGlass(Window window)
         {
-            if (Helpers.SettingsHelper.IsPerformanceMode()) return;
+            if (SettingsHelper.IsPerformanceMode()) return;
 
             var hwnd = new WindowInteropHelper(window).EnsureHandle();
 

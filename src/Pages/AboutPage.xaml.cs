@@ -152,7 +152,7 @@ namespace TeltaVel.Windows.Pages
             }
         }
 
-        private static async System.Threading.Tasks.Task DownloadAndRunAsync(string url)
+        private static async Task DownloadAndRunAsync(string url)
         {
             string tempFile = Path.Combine(Path.GetTempPath(), "FenlaliaToolboxPC_setup.exe");
             try

@@ -403,9 +403,9 @@ namespace TeltaVel.Windows.Pages
             TxtStatus.Text = text;
             // The live-region event is raised only when an accessibility client is listening, so
             // screen readers announce each status change without extra cost otherwise.
-            if (System.Windows.Automation.Peers.AutomationPeer.ListenerExists(System.Windows.Automation.Peers.AutomationEvents.LiveRegionChanged))
-                (System.Windows.Automation.Peers.UIElementAutomationPeer.CreatePeerForElement(TxtStatus))
-                    ?.RaiseAutomationEvent(System.Windows.Automation.Peers.AutomationEvents.LiveRegionChanged);
+            if (AutomationPeer.ListenerExists(AutomationEvents.LiveRegionChanged))
+                UIElementAutomationPeer.CreatePeerForElement(TxtStatus)
+                    ?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
         }
 
         private static string GetDeviceName()

@@ -224,7 +224,7 @@ namespace TeltaVel.Windows.Pages
                 if (!string.IsNullOrEmpty(d.ReceiveEmail)) sb.AppendLine($"接收邮箱：{d.ReceiveEmail}");
                 if (!string.IsNullOrEmpty(d.Code)) sb.AppendLine($"授权码：{d.Code}");
                 // DirectUrl is shown appended to the fixed site prefix.
-                if (!string.IsNullOrEmpty(d.DirectUrl)) sb.AppendLine($"直链：{"https://www.toolbox.example" + d.DirectUrl}");
+                if (!string.IsNullOrEmpty(d.DirectUrl)) sb.AppendLine($"直链：https://www.toolbox.example{d.DirectUrl}");
                 sb.AppendLine("文件：");
                 foreach (var f in d.Files)
                 {

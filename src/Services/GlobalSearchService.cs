@@ -749,7 +749,7 @@ public sealed class GlobalSearchService
     {
         // DisplayName 有值且不是资源引用（如 "@{ms-resource:XXX}"）
         if (!string.IsNullOrWhiteSpace(display) &&
-            !display.StartsWith("@{", System.StringComparison.Ordinal))
+            !display.StartsWith("@{", StringComparison.Ordinal))
         {
             // Resource references starting with "@{" are not readable names, so only a plain
             // DisplayName is used as-is. Otherwise the name is derived from the AUMID.

@@ -76,7 +76,7 @@ namespace TeltaVel.Windows.Services
             }
         }
 
-        private static readonly System.Text.Json.JsonSerializerOptions JsonOpt = new System.Text.Json.JsonSerializerOptions { WriteIndented = false };
+        private static readonly JsonSerializerOptions JsonOpt = new JsonSerializerOptions { WriteIndented = false };
 
         private static void Save(List<LocalRecord> list)
         {
@@ -88,7 +88,7 @@ namespace TeltaVel.Windows.Services
             if (size < 1024L) return $"{size} B";
             if (size < 1048576L) return $"{size / 1024.0:F1} KB";
             if (size < 1073741824L) return $"{size / 1048576.0:F1} MB";
-            return $"{size / (double)1073741824L:F2} GB";
+            return $"{size / 1073741824.0:F2} GB";
         }
     }
 }

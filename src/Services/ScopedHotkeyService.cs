@@ -436,7 +436,7 @@ public sealed class ScopedHotkeyService
                         Name = b.ElementName,
                         Display = b.Display,
                         Scope = "作用域",
-                        Level = "功能层",
+                        Level = HotkeyLevels.Alt,
                         PluginId = "ext:" + g.Key,
                         Modifiers = b.Modifiers,
                         VirtualKey = b.VirtualKey,
